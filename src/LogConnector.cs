@@ -46,6 +46,7 @@ namespace Ixvera.IFace.Logi {
       return ConnectUsingBrokers(null, brokers);
     }
     public static ILog ConnectUsingBrokers(string host, IInterfaceBrokers brokers) {
+      sInstance.SetProtocolChksum("AB128CE12219A06640421BEF2A26F773");
       List<string> referencedInterfaces = new List<string> {"logi"};
       ConnectionHandler ch = sInstance.ConnectImpl("LOGI", host, referencedInterfaces);
       // Header of 9 bytes: stub id (4), module id (1), function id (4). All zero asks stub 0 for
