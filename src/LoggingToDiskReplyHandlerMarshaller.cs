@@ -123,7 +123,10 @@ namespace Ixvera.IFace.Logi
         IntMarshaller.Encode(byteStream.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(byteStream.Writer, mModuleId, mConnectionHandler);
         IntMarshaller.Encode(byteStream.Writer, (int)FunctionID.LOGGINGTODISKREPLYHANDLER__REMOVE_REF, mConnectionHandler);
-        IntMarshaller.Encode(byteStream.Writer, mReferenceCount, mConnectionHandler);
+        lock(this)
+        {
+          IntMarshaller.Encode(byteStream.Writer, mReferenceCount, mConnectionHandler);
+        }
 
         var replyStream = mConnectionHandler.Send(byteStream, true);
         mConnectionHandler.Free(replyStream);

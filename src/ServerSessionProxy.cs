@@ -43,7 +43,9 @@ namespace Ixvera.IFace.Logi {
         IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
         IntMarshaller.Encode(toSend.Writer, 3, mConnectionHandler);
-        IntMarshaller.Encode(toSend.Writer, mReferenceCount, mConnectionHandler);
+        lock (this) {
+          IntMarshaller.Encode(toSend.Writer, mReferenceCount, mConnectionHandler);
+        }
         ByteStream reply = mConnectionHandler.Send(toSend, true);
         mConnectionHandler.Free(reply);
       }
