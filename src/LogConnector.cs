@@ -54,7 +54,7 @@ namespace Ixvera.IFace.Logi {
       ByteStream toSend = ch.Allocate(9);
       IntMarshaller.Encode(toSend.Writer, 0, ch);
       ByteMarshaller.Encode(toSend.Writer, 0, ch);
-      IntMarshaller.Encode(toSend.Writer, 0, ch);
+      IntMarshaller.Encode(toSend.Writer, (int)FunctionID.LOG__CONNECT, ch);
       ByteStream reply = ch.Send(toSend, true);
       // The reply holds the Log stub id first and then the server version string; decode in that
       // order.

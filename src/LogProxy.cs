@@ -34,8 +34,8 @@ namespace Ixvera.IFace.Logi {
     }
   
     /// <summary>
-    /// Message of 13 bytes: the 9-byte header plus the reference count. Function 1 is the
-    /// remove-ref call. When disconnected, only the local proxy entry is dropped.
+    /// Message of 13 bytes: the 9-byte header plus the reference count. When disconnected, only
+    /// the local proxy entry is dropped.
     /// </summary>
     public void ReleaseReferences() {
       mDisposed = true;
@@ -43,7 +43,7 @@ namespace Ixvera.IFace.Logi {
         ByteStream toSend = mConnectionHandler.Allocate(13);
         IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(toSend.Writer, 1, mConnectionHandler);
+        IntMarshaller.Encode(toSend.Writer, (int)FunctionID.LOG__REMOVE_REF, mConnectionHandler);
         lock (this) {
           IntMarshaller.Encode(toSend.Writer, mReferenceCount, mConnectionHandler);
         }
@@ -64,7 +64,7 @@ namespace Ixvera.IFace.Logi {
     }
   
     /// <summary>
-    /// Function 2. The size is the 9-byte header plus the encoded name.
+    /// The size is the 9-byte header plus the encoded name.
     /// </summary>
     public IServerSession RegisterClient(string clientName) {
       int toSendSize = 9;
@@ -72,7 +72,7 @@ namespace Ixvera.IFace.Logi {
       ByteStream toSend = mConnectionHandler.Allocate(toSendSize);
       IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
       ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-      IntMarshaller.Encode(toSend.Writer, 2, mConnectionHandler);
+      IntMarshaller.Encode(toSend.Writer, (int)FunctionID.LOG_REGISTER_CLIENT, mConnectionHandler);
       StringMarshaller.Encode(toSend.Writer, clientName, mConnectionHandler);
       ByteStream reply = mConnectionHandler.Send(toSend, true);
       // A null reply means the connection dropped; a call with a return value cannot go on.

@@ -33,8 +33,8 @@ namespace Ixvera.IFace.Logi {
     }
   
     /// <summary>
-    /// Function 3 is this interface's remove-ref. The message is 13 bytes: the 9-byte header plus
-    /// the count. The proxy is unlinked even when the connection is gone.
+    /// The message is 13 bytes: the 9-byte header plus the count. The proxy is unlinked even when
+    /// the connection is gone.
     /// </summary>
     public void ReleaseReferences() {
       mDisposed = true;
@@ -42,7 +42,7 @@ namespace Ixvera.IFace.Logi {
         ByteStream toSend = mConnectionHandler.Allocate(13);
         IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
         ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-        IntMarshaller.Encode(toSend.Writer, 3, mConnectionHandler);
+        IntMarshaller.Encode(toSend.Writer, (int)FunctionID.SERVERSESSION__REMOVE_REF, mConnectionHandler);
         lock (this) {
           IntMarshaller.Encode(toSend.Writer, mReferenceCount, mConnectionHandler);
         }
@@ -62,7 +62,7 @@ namespace Ixvera.IFace.Logi {
     }
   
     /// <summary>
-    /// Function 4. The client goes as a stub id, so its object must outlive the call; KeepAlive
+    /// The client goes as a stub id, so its object must outlive the call; KeepAlive
     /// makes sure of that.
     /// </summary>
     public void RegisterLoggingClient(ILoggingClient client) {
@@ -71,7 +71,7 @@ namespace Ixvera.IFace.Logi {
       ByteStream toSend = mConnectionHandler.Allocate(toSendSize);
       IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
       ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-      IntMarshaller.Encode(toSend.Writer, 4, mConnectionHandler);
+      IntMarshaller.Encode(toSend.Writer, (int)FunctionID.SERVERSESSION_REGISTER_LOGGING_CLIENT, mConnectionHandler);
       LoggingClientMarshaller.Encode(toSend.Writer, client, mConnectionHandler, mBrokers);
       ByteStream reply = mConnectionHandler.Send(toSend, true);
       mConnectionHandler.Free(reply);
@@ -82,7 +82,7 @@ namespace Ixvera.IFace.Logi {
     }
   
     /// <summary>
-    /// Function 5. Arguments are written in the order the stub reads them: type, then client.
+    /// Arguments are written in the order the stub reads them: type, then client.
     /// </summary>
     public void CreateZippedLogFile(ZipLogType type, ICreateZipLogFileClient client) {
       int toSendSize = 9;
@@ -91,7 +91,7 @@ namespace Ixvera.IFace.Logi {
       ByteStream toSend = mConnectionHandler.Allocate(toSendSize);
       IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
       ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-      IntMarshaller.Encode(toSend.Writer, 5, mConnectionHandler);
+      IntMarshaller.Encode(toSend.Writer, (int)FunctionID.SERVERSESSION_CREATE_ZIPPED_LOG_FILE, mConnectionHandler);
       ZipLogTypeMarshaller.Encode(toSend.Writer, type, mConnectionHandler);
       CreateZipLogFileClientMarshaller.Encode(toSend.Writer, client, mConnectionHandler, mBrokers);
       ByteStream reply = mConnectionHandler.Send(toSend, true);
@@ -101,7 +101,7 @@ namespace Ixvera.IFace.Logi {
     }
   
     /// <summary>
-    /// Function 6. The order is type, error code, then client; the size sums the header and each
+    /// The order is type, error code, then client; the size sums the header and each
     /// argument.
     /// </summary>
     public void CreateZippedLogFileWithErrorCode(ZipLogType type, string errorCode, ICreateZipLogFileClient client) {
@@ -112,7 +112,7 @@ namespace Ixvera.IFace.Logi {
       ByteStream toSend = mConnectionHandler.Allocate(toSendSize);
       IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
       ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-      IntMarshaller.Encode(toSend.Writer, 6, mConnectionHandler);
+      IntMarshaller.Encode(toSend.Writer, (int)FunctionID.SERVERSESSION_CREATE_ZIPPED_LOG_FILE_WITH_ERROR_CODE, mConnectionHandler);
       ZipLogTypeMarshaller.Encode(toSend.Writer, type, mConnectionHandler);
       StringMarshaller.Encode(toSend.Writer, errorCode, mConnectionHandler);
       CreateZipLogFileClientMarshaller.Encode(toSend.Writer, client, mConnectionHandler, mBrokers);
@@ -123,14 +123,14 @@ namespace Ixvera.IFace.Logi {
     }
   
     /// <summary>
-    /// Function 7. The reply holds only the folder string.
+    /// The reply holds only the folder string.
     /// </summary>
     public string GetZippedLogDir() {
       int toSendSize = 9;
       ByteStream toSend = mConnectionHandler.Allocate(toSendSize);
       IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
       ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-      IntMarshaller.Encode(toSend.Writer, 7, mConnectionHandler);
+      IntMarshaller.Encode(toSend.Writer, (int)FunctionID.SERVERSESSION_GET_ZIPPED_LOG_DIR, mConnectionHandler);
       ByteStream reply = mConnectionHandler.Send(toSend, true);
       // Without a reply there is no string to return, so a lost connection fails here.
       Dus.Assert( reply != null, "The connection was lost unexpectedly during method call but 'ServerSession.GetZippedLogDir' has a return value or out params!");
@@ -141,14 +141,14 @@ namespace Ixvera.IFace.Logi {
     }
   
     /// <summary>
-    /// Function 8. It has no arguments and the empty reply is only waited for.
+    /// It has no arguments and the empty reply is only waited for.
     /// </summary>
     public void UnregisterClient() {
       int toSendSize = 9;
       ByteStream toSend = mConnectionHandler.Allocate(toSendSize);
       IntMarshaller.Encode(toSend.Writer, StubId, mConnectionHandler);
       ByteMarshaller.Encode(toSend.Writer, mModuleId, mConnectionHandler);
-      IntMarshaller.Encode(toSend.Writer, 8, mConnectionHandler);
+      IntMarshaller.Encode(toSend.Writer, (int)FunctionID.SERVERSESSION_UNREGISTER_CLIENT, mConnectionHandler);
       ByteStream reply = mConnectionHandler.Send(toSend, true);
       mConnectionHandler.Free(reply);
       GC.KeepAlive(this);
