@@ -220,8 +220,7 @@ namespace Ixvera.IFace.Logi
           Instance.ZippedLogfileCreated(zipLogFileName);
 
           // The reply body is empty, so the caller only learns that the call completed.
-          int sizeOfReply = 0; // only return error if present
-          result = ch.Allocate(sizeOfReply);
+          result = ch.Allocate(0);
           
         break;
 

@@ -19,7 +19,7 @@ namespace Ixvera.IFace.Logi {
     private const string SERVER_VERSION = "1.0.0";
     
     internal LogStub(object key, int id, ConnectionHandler ch, IInterfaceBrokers brokers, ILog instance) {
-      mModuleId = (byte)ch.GetModuleId("logi");
+      mModuleId = ch.GetModuleId("logi");
       Key = key;
       Id = id;
       mConnection = ch;
@@ -37,7 +37,7 @@ namespace Ixvera.IFace.Logi {
     
     public ByteStream Receive(ByteStream data, ConnectionHandler ch) {
       ByteStream toBeSent = null;
-      var moduleId = ByteMarshaller.Decode(data.Reader, ch);
+      ByteMarshaller.Decode(data.Reader, ch); // skip module id
       var functionId = IntMarshaller.Decode(data.Reader, ch);
       switch((FunctionID)functionId) {
         // Connect reply: the Log stub id followed by the version string, matching the read order

@@ -230,8 +230,7 @@ namespace Ixvera.IFace.Logi
           ch.Free(data);
           Instance.LoggingToDisk(replyHandler);
 
-          int sizeOfReply = 0; // only return error if present
-          result = ch.Allocate(sizeOfReply);
+          result = ch.Allocate(0);
           
         break;
 

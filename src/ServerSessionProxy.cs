@@ -18,7 +18,7 @@ namespace Ixvera.IFace.Logi {
       StubId = stubId;
       mConnectionHandler = connectionHandler;
       mBrokers = brokers;
-      mModuleId = (byte)mConnectionHandler.GetModuleId("logi");
+      mModuleId = mConnectionHandler.GetModuleId("logi");
     }
     
     /// <summary>

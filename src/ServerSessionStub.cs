@@ -15,7 +15,7 @@ namespace Ixvera.IFace.Logi {
     private int mReferenceCount = 1;
     
     internal ServerSessionStub(object key, int id, ConnectionHandler ch, IInterfaceBrokers brokers, IServerSession instance) {
-      mModuleId = (byte)ch.GetModuleId("logi");
+      mModuleId = ch.GetModuleId("logi");
       Key = key;
       Id = id;
       mConnection = ch;
@@ -33,7 +33,7 @@ namespace Ixvera.IFace.Logi {
     
     public ByteStream Receive(ByteStream data, ConnectionHandler ch) {
       ByteStream toBeSent = null;
-      var moduleId = ByteMarshaller.Decode(data.Reader, ch);
+      ByteMarshaller.Decode(data.Reader, ch); // skip module id
       var functionId = IntMarshaller.Decode(data.Reader, ch);
       switch((FunctionID)functionId) {
         case FunctionID.SERVERSESSION__REMOVE_REF:
@@ -46,17 +46,15 @@ namespace Ixvera.IFace.Logi {
           { ILoggingClient client = LoggingClientMarshaller.Decode(data.Reader, ch, mBrokers);
           ch.Free(data);
           Instance.RegisterLoggingClient(client);
-          int toSendSize = 0;
           // An empty reply still goes back because the proxy waits for an answer.
-          toBeSent = ch.Allocate(toSendSize);
+          toBeSent = ch.Allocate(0);
           break; }
         case FunctionID.SERVERSESSION_CREATE_ZIPPED_LOG_FILE:
           { ZipLogType type = ZipLogTypeMarshaller.Decode(data.Reader, ch);
           ICreateZipLogFileClient client = CreateZipLogFileClientMarshaller.Decode(data.Reader, ch, mBrokers);
           ch.Free(data);
           Instance.CreateZippedLogFile(type, client);
-          int toSendSize = 0;
-          toBeSent = ch.Allocate(toSendSize);
+          toBeSent = ch.Allocate(0);
           break; }
         case FunctionID.SERVERSESSION_CREATE_ZIPPED_LOG_FILE_WITH_ERROR_CODE:
           { ZipLogType type = ZipLogTypeMarshaller.Decode(data.Reader, ch);
@@ -64,8 +62,7 @@ namespace Ixvera.IFace.Logi {
           ICreateZipLogFileClient client = CreateZipLogFileClientMarshaller.Decode(data.Reader, ch, mBrokers);
           ch.Free(data);
           Instance.CreateZippedLogFileWithErrorCode(type, errorCode, client);
-          int toSendSize = 0;
-          toBeSent = ch.Allocate(toSendSize);
+          toBeSent = ch.Allocate(0);
           break; }
         case FunctionID.SERVERSESSION_GET_ZIPPED_LOG_DIR:
           { ch.Free(data);
@@ -78,8 +75,7 @@ namespace Ixvera.IFace.Logi {
         case FunctionID.SERVERSESSION_UNREGISTER_CLIENT:
           { ch.Free(data);
           Instance.UnregisterClient();
-          int toSendSize = 0;
-          toBeSent = ch.Allocate(toSendSize);
+          toBeSent = ch.Allocate(0);
           break; }
         // An unknown id is fatal, the same as in LogStub.
         default: { Dus.Fatal("Unsupported method: " + functionId); break; }
