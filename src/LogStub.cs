@@ -45,12 +45,12 @@ namespace Ixvera.IFace.Logi {
         case FunctionID.LOG__CONNECT:
           { int toSendSize = 0;
           toSendSize += LogMarshaller.SizeOf(Instance);
-          toSendSize += Ixvera.Proglibs.Ipc2.StringMarshaller.SizeOf(SERVER_VERSION);
+          toSendSize += StringMarshaller.SizeOf(SERVER_VERSION);
           toBeSent = ch.Allocate(toSendSize);
           // The request has no arguments, so it can be freed before the reply is written.
           ch.Free(data);
           LogMarshaller.Encode(toBeSent.Writer, Instance, ch, mBrokers);
-          Ixvera.Proglibs.Ipc2.StringMarshaller.Encode(toBeSent.Writer, SERVER_VERSION, ch);
+          StringMarshaller.Encode(toBeSent.Writer, SERVER_VERSION, ch);
           break; }
         case FunctionID.LOG__REMOVE_REF:
           { int count = IntMarshaller.Decode(data.Reader, ch);

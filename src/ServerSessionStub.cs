@@ -68,9 +68,9 @@ namespace Ixvera.IFace.Logi {
           { ch.Free(data);
           string retVal = Instance.GetZippedLogDir();
           int toSendSize = 0;
-          toSendSize += Ixvera.Proglibs.Ipc2.StringMarshaller.SizeOf(retVal);
+          toSendSize += StringMarshaller.SizeOf(retVal);
           toBeSent = ch.Allocate(toSendSize);
-          Ixvera.Proglibs.Ipc2.StringMarshaller.Encode(toBeSent.Writer, retVal, ch);
+          StringMarshaller.Encode(toBeSent.Writer, retVal, ch);
           break; }
         case FunctionID.SERVERSESSION_UNREGISTER_CLIENT:
           { ch.Free(data);
